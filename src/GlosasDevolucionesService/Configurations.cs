@@ -7,6 +7,8 @@ namespace GlosasDevolucionesService
 	{
 		// URL de obtención de Tokens
 		public const string Urltoken = "TKN_url";
+		// URL de consulta de glosas y devoluciones
+		public const string Urlinfo = "INF_url";
 		// Grant type para obtención de Token
 		public const string Grantype = "TKN_grantype";
 		// Usuario de conexión de Tokens

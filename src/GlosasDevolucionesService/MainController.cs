@@ -48,13 +48,13 @@ namespace GlosasDevolucionesService
 			{
 				String arg = args[i];
 				// Only arguments beginning with '-' or '/' are switches; others are ignored. A '/'
-				// argument is matched against the lower-cased text, so "/c" matches no case.
+				// argument is matched as its '-' form, so "/c" works as "-c".
 				switch (arg[0])
 				{
 					// Revisar Modificadores
 					case '-':
 					case '/':
-						switch (arg.ToLower())
+						switch ("-" + arg.Substring(1).ToLower())
 						{
 							// Ejecución por consola
 							case "-c":
@@ -118,7 +118,7 @@ namespace GlosasDevolucionesService
 		{
 			// Logs go to a Logs folder beside the executable and not to the working directory,
 			// which for a service is usually the system folder.
-			string currentDir = new System.IO.FileInfo(Process.GetCurrentProcess().MainModule.FileName).DirectoryName;
+			string currentDir = new System.IO.FileInfo(System.Reflection.Assembly.GetEntryAssembly().Location).DirectoryName;
 			string log_path = currentDir + @"\Logs\";
 
 			if (!Directory.Exists(log_path))

@@ -24,6 +24,7 @@ namespace GlosasDevolucionesService
 		/// paused.
 		/// </summary>
 		ManualResetEvent control_execution;
+		private TransfiriendoInfo info;
 
 		public Service()
 		{
@@ -32,6 +33,8 @@ namespace GlosasDevolucionesService
 			DebugMode = false;
 			ConsoleMode = false;
 			control_execution = new ManualResetEvent(false);
+			CanPauseAndContinue = true;
+			CanShutdown = true;
 		}
 
 		// Ejecutar como consola
@@ -120,6 +123,7 @@ namespace GlosasDevolucionesService
 		{
 			// Log Inicio de servicio
 			MainController.WriteLog("Execute()", "Iniciando ejecución", as_error: false);
+			info = new TransfiriendoInfo(this);
 
 			// Ejecución del servicio
 			while (KeepRunning)
@@ -128,10 +132,11 @@ namespace GlosasDevolucionesService
 				{
 					// Reset then WaitOne with a timeout is a sleep of 10 s in console or 1 s as a
 					// service, which OnContinue can end early; Set afterwards keeps the next
-					// WaitOne from blocking unless a pause reset the event.
+					// WaitOne from blocking, unless a pause came in during the wait.
 					control_execution.Reset();
 					control_execution.WaitOne(MainController.IsConsole ? 10000 : 1000);
-					control_execution.Set();
+					if (!PauseExecution)
+						control_execution.Set();
 				}
 
 				// Pausar ejecución se liberan recursos
@@ -144,6 +149,8 @@ namespace GlosasDevolucionesService
 
 				if (MainController.DebugMode && MainController.VerboseRunning)
 					MainController.WriteLog("Execute()", "Running...", as_error: false);
+
+				Call_Transfiriendo();
 			}
 		}
 
@@ -151,6 +158,17 @@ namespace GlosasDevolucionesService
 		{
 			if (MainController.DebugMode && MainController.VerboseRunning)
 				MainController.WriteLog("Execute()", "Lanzando tarea de consulta", as_error: false);
+
+			try
+			{
+				var respuesta = info.LoadJSON(ConfigurationManager.GetConfiguration(Configurations.Urlinfo, string.Empty));
+				if (respuesta != null)
+					MainController.WriteLog("Call_Transfiriendo()", respuesta.ToString(), as_error: false);
+			}
+			catch (Exception ex)
+			{
+				MainController.WriteLog("Call_Transfiriendo()", "Error en consulta: " + MainController.BuildExceptionMessage(ex), as_error: true);
+			}
 		}
 	}
 }

@@ -42,7 +42,7 @@ namespace GlosasDevolucionesService
 		}
 
 		// Llamado a Servicio
-		private JObject LoadJSON(string url, int try_load = 0)
+		internal JObject LoadJSON(string url, int try_load = 0)
 		{
 			// Revisar si el token aún es válido.
 			//  Pasar true para forzar nuevo token
@@ -74,9 +74,9 @@ namespace GlosasDevolucionesService
 
 			using (WebClient wc = new WebClient())
 			{
-				// The token already begins with its token_type, so "Bearer " is put in front of a
-				// value that holds its own prefix.
-				wc.Headers.Add("Authorization", "Bearer  " + token);
+				// The token already begins with its token_type ("Bearer <access_token>"), so it is
+				// the header's whole value.
+				wc.Headers.Add("Authorization", token);
 				wc.Headers.Add(HttpRequestHeader.ContentType, "application/json");
 				wc.Encoding = Encoding.UTF8;
 
