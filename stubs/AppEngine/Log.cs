@@ -1,6 +1,5 @@
 // Sustituto de la librería AppEngine del fabricante: registro en el archivo LogPath y eventos de error.
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Text;
 

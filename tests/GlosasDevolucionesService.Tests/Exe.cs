@@ -101,13 +101,12 @@ namespace GlosasDevolucionesService.Tests
 		}
 
 		// Sustituto de Transfiriendo en un puerto libre; apunta a él TKN_url e INF_url
-		public int StartStub(string client, string secret, int expires_in = 3600)
+		public void StartStub(string client, string secret, int expires_in = 3600)
 		{
 			int port = FreePort();
 			Start("python3", $"\"{Path.Combine(built, "transfiriendo.py")}\" {port} {client} {secret} {expires_in}");
 			WaitFor(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch (SocketException) { return false; } }, 10, "stub");
 			Configure(new Dictionary<string, string> { { "TKN_url", $"http://127.0.0.1:{port}/token" }, { "INF_url", $"http://127.0.0.1:{port}/glosas" } });
-			return port;
 		}
 
 		// Credencial encriptada con el propio -e del exe
