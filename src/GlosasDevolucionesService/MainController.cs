@@ -73,8 +73,11 @@ namespace GlosasDevolucionesService
 
 							// Encriptar expresión
 							case "-e":
-								// -e needs its value as the next argument.
-								Console.WriteLine(EncryptString(args[i + 1]));
+								// -e needs its value as the next argument; without it the help is shown.
+								if (i + 1 < args.Length)
+									Console.WriteLine(EncryptString(args[i + 1]));
+								else
+									ShowHelp();
 								return;
 						}
 						break;

@@ -105,8 +105,9 @@ namespace GlosasDevolucionesService
 
 			MainController.WriteLog("OnShutdown", "Apagado de sistema operativo recibido", as_error: false);
 			// The loop only checks KeepRunning between iterations, so it ends after its current
-			// wait.
+			// wait; Set also ends the wait of a paused loop.
 			KeepRunning = false;
+			control_execution.Set();
 		}
 
 		// Evento de parado de servicio
@@ -116,6 +117,8 @@ namespace GlosasDevolucionesService
 
 			MainController.WriteLog("OnStop", "Deteniendo servicio", as_error: false);
 			KeepRunning = false;
+			// Un servicio en pausa sigue en WaitOne hasta que el evento se activa
+			control_execution.Set();
 		}
 
 		// Método para ejecución en Consola y Servicio

@@ -103,10 +103,10 @@ namespace GlosasDevolucionesService
 					sw.Stop();
 
 					// As with the token call, a JSON error body is returned as data and any other
-					// error rethrows.
+					// error, with or without a response, rethrows.
 					using (HttpWebResponse errorResponse = (HttpWebResponse)ex.Response)
 					{
-						if (!errorResponse.Headers["Content-Type"].Contains("application/json"))
+						if (errorResponse?.Headers["Content-Type"]?.Contains("application/json") != true)
 							throw;
 
 						using (var reader = new StreamReader(errorResponse.GetResponseStream()))

@@ -100,13 +100,13 @@ namespace GlosasDevolucionesService
 				catch (WebException we)
 				{
 					// An error response with a JSON body is parsed like a success so the caller
-					// can read its "error" field; any other content type rethrows the original
-					// WebException.
+					// can read its "error" field; no response or any other content type rethrows
+					// the original WebException before the response is disposed.
+					if (we.Response?.Headers["Content-Type"]?.Contains("application/json") != true)
+						throw;
+
 					using (HttpWebResponse errorResponse = (HttpWebResponse)we.Response)
 					{
-						if (!errorResponse.Headers["Content-Type"].Contains("application/json"))
-							throw;
-
 						using (var reader = new StreamReader(errorResponse.GetResponseStream()))
 						{
 							json = reader.ReadToEnd();
@@ -173,15 +173,16 @@ namespace GlosasDevolucionesService
 			catch (WebException ex)
 			{
 				// Reached when the request fails with no JSON body, since LoadJSON rethrows those
-				// WebExceptions.
+				// WebExceptions; with no response there is no code, and the response is closed here.
 				MainController.WriteLog("GlosasDevolucionesSrv::GetToken", "Error al obtener token de autenticación", as_error: true, values: new Dictionary<string, string> {
 						{ "error", ex.Message },
-						{ "code", ((HttpWebResponse)ex.Response).StatusCode.ToString() },
-						{ "description", ((HttpWebResponse)ex.Response).StatusDescription },
+						{ "code", ((HttpWebResponse)ex.Response)?.StatusCode.ToString() },
+						{ "description", ((HttpWebResponse)ex.Response)?.StatusDescription },
 						{ "granttype", GrantType },
 						{ "username", Username },
 						{ "password", "*******" }
 					});
+				ex.Response?.Close();
 			}
 			catch (Exception ex)
 			{

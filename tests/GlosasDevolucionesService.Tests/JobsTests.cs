@@ -48,7 +48,8 @@ namespace GlosasDevolucionesService.Tests
 			{
 				exe.StartStub("glosas-cliente", "glosas-secreto");
 				exe.Configure(new Dictionary<string, string> { { "IsDebug", "true" } });
-				int pid = exe.Start("mono-service", "--debug -l:service.lock GlosasDevolucionesService.exe").Id;
+				Process service = exe.Start("mono-service", "--debug -l:service.lock GlosasDevolucionesService.exe");
+				int pid = service.Id;
 				Exe.WaitFor(() => exe.Log.Contains("Call_Transfiriendo()"), 30, "primera consulta");
 
 				Process.Start("kill", $"-USR1 {pid}").WaitForExit();
@@ -61,8 +62,12 @@ namespace GlosasDevolucionesService.Tests
 
 				Process.Start("kill", $"-USR2 {pid}").WaitForExit();
 				Exe.WaitFor(() => Exe.Count(exe.Log, "Running...") > running, 10, "continuar");
+				// Se detiene en pausa: el proceso debe terminar
+				Process.Start("kill", $"-USR1 {pid}").WaitForExit();
+				Exe.WaitFor(() => Exe.Count(exe.Log, "Pausando servicio") == 2, 10, "segunda pausa");
 				Process.Start("kill", $"-TERM {pid}").WaitForExit();
 				Exe.WaitFor(() => exe.Log.Contains("Deteniendo servicio"), 10, "detener");
+				Assert.True(service.WaitForExit(10000), "el servicio sigue vivo tras detenerlo");
 
 				string log = exe.Log;
 				Assert.True(log.IndexOf("Iniciando servicio") < log.IndexOf("Pausando servicio"));

@@ -26,6 +26,21 @@ namespace GlosasDevolucionesService.Tests
 			}
 		}
 
+		// Un servidor web que no da tokens responde a TKN_url con un error en HTML
+		[Fact]
+		public void TokenErrorWithoutJsonIsLoggedAndRetried()
+		{
+			using (var exe = new Exe())
+			{
+				int port = Exe.FreePort();
+				exe.Start("python3", $"-m http.server {port} --bind 127.0.0.1");
+				exe.Configure(new Dictionary<string, string> { { "TKN_url", $"http://127.0.0.1:{port}/token" }, { "TKN_retries", "1" }, { "TKN_retries_time", "1" } });
+				exe.Start("mono-service", "--debug -l:service.lock GlosasDevolucionesService.exe");
+				Exe.WaitFor(() => exe.Log.Contains("NotImplemented") && exe.Log.Contains("(Intento: 1)"), 30, "segundo intento");
+				Assert.DoesNotContain("Error en consulta", exe.Log);
+			}
+		}
+
 		[Fact]
 		public void FailedRequestIsLoggedAndLoopGoesOn()
 		{
@@ -33,7 +48,7 @@ namespace GlosasDevolucionesService.Tests
 			{
 				exe.Configure(new Dictionary<string, string> { { "INF_url", $"http://127.0.0.1:{Exe.FreePort()}/glosas" } });
 				Exe.WaitFor(() => Exe.Count(exe.Log, "Error en consulta") >= 2, 30, "dos pasadas fallidas");
-				Assert.Contains("Error al obtener información", exe.Log);
+				Assert.Contains("Error en consulta: Error: ConnectFailure (Connection refused)", exe.Log);
 			}
 		}
 
