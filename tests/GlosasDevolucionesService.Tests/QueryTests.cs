@@ -48,6 +48,7 @@ namespace GlosasDevolucionesService.Tests
 			{
 				exe.Configure(new Dictionary<string, string> { { "INF_url", $"http://127.0.0.1:{Exe.FreePort()}/glosas" } });
 				Exe.WaitFor(() => Exe.Count(exe.Log, "Error en consulta") >= 2, 30, "dos pasadas fallidas");
+				Assert.Contains("Error al obtener información", exe.Log);
 				Assert.Contains("Error en consulta: Error: ConnectFailure (Connection refused)", exe.Log);
 			}
 		}
