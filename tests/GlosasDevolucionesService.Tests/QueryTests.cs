@@ -44,9 +44,8 @@ namespace GlosasDevolucionesService.Tests
 		[Fact]
 		public void FailedRequestIsLoggedAndLoopGoesOn()
 		{
-			using (var exe = StartService("glosas-secreto", 3600, new Dictionary<string, string>()))
+			using (var exe = StartService("glosas-secreto", 3600, new Dictionary<string, string> { { "INF_url", $"http://127.0.0.1:{Exe.FreePort()}/glosas" } }))
 			{
-				exe.Configure(new Dictionary<string, string> { { "INF_url", $"http://127.0.0.1:{Exe.FreePort()}/glosas" } });
 				Exe.WaitFor(() => Exe.Count(exe.Log, "Error en consulta") >= 2, 30, "dos pasadas fallidas");
 				Assert.Contains("Error al obtener información", exe.Log);
 				Assert.Contains("Error en consulta: Error: ConnectFailure (Connection refused)", exe.Log);
